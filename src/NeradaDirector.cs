@@ -25,8 +25,8 @@ namespace VashtaNerada
         const byte MsgHuskDown = 179;
         const byte MsgHuskGiveUp = 180;
         const byte MsgInfested = 181;
-        const byte MsgSpawnCmd = 182;
-        const byte MsgHiddenCmd = 183;
+        internal const byte MsgSpawnCmd = 182;
+        internal const byte MsgHiddenCmd = 183;
 
         public static NeradaDirector Instance;
         static readonly string[] ShowLines = {
