@@ -153,7 +153,7 @@ namespace UnityEngine
                 var list = new List<FieldInfo>();
                 for (Type t = type; t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (!f.IsNotSerialized) list.Add(f);
+                        if ((f.Attributes & FieldAttributes.NotSerialized) == 0) list.Add(f);
                 fieldCache[type] = fields = list.ToArray();
             }
             foreach (FieldInfo f in fields) f.SetValue(dst, Remap(f.GetValue(src), map));
