@@ -67,7 +67,10 @@ namespace VashtaNerada.Tests
 
         public static List<T> All<T>() where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).ToList();
 
-        public static List<GameObject> Named(string prefix) => All<Transform>().Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToList();
+        public static List<GameObject> Named(string prefix) => Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+            .Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToList();
+
+        public static PlayerAvatar Player(int number) => StubGame.Players[number - 1];
 
         // Dies possessed, as the possession's end does: the id goes to NoExplode on every client, then the player dies.
         public static void DiePossessed(PlayerAvatar p)
