@@ -113,6 +113,7 @@ internal static class Program
             case "chat":
                 if (w.Length < 2) throw new ArgumentException("usage: chat TEXT");
                 me.ChatMessageSend(line.Substring(line.IndexOf(' ') + 1).Trim(), null);
+                StubEngine.Step(Dt);   // the rest of the frame the message was sent in
                 break;
             case "extract":
                 RoundDirector.instance.allExtractionPointsCompleted = true;

@@ -75,6 +75,7 @@ namespace VashtaNerada.Tests
             Assert.Contains("Husk 2001 caught nobody for 3s - falling apart.", Output);
             Assert.Matches("Husk 2001 fell apart into [1-9]", Output);
             Assert.Contains("Player2's head drops", Output);
+            Assert.True(Vector3.Distance(Player(2).playerDeathHead.transform.position, Player(2).transform.position) > 2f);
             Assert.NotEmpty(Named("Body (piece)"));
             Wait(18f);
             Assert.Empty(Named("Body (piece)"));

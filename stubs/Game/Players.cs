@@ -74,16 +74,25 @@ public class PlayerDeathHead : MonoBehaviour
     public Vector3 triggeredPosition;
     public Quaternion triggeredRotation;
 
+    [NonSerialized] bool dropping;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Trigger()
     {
         PlayerAvatar owner = GetComponentInParent<PlayerAvatar>(true);
-        triggered = true;
+        triggered = dropping = true;
         triggeredPosition = owner.transform.position + Vector3.up * 0.4f;
         triggeredRotation = owner.transform.rotation;
+    }
+
+    // The head drops at its triggered place on the next frame, so the host may still move that place.
+    void Update()
+    {
+        if (!dropping) return;
+        dropping = false;
         transform.SetPositionAndRotation(triggeredPosition, triggeredRotation);
         Vector3 p = triggeredPosition;
-        Console.WriteLine($"[Game] {owner.playerName}'s head drops at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})");
+        Console.WriteLine($"[Game] {GetComponentInParent<PlayerAvatar>(true).playerName}'s head drops at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})");
     }
 }
 
