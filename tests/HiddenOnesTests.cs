@@ -71,6 +71,21 @@ namespace VashtaNerada.Tests
         }
 
         [Fact]
+        public void AGuestPlacesNoneAndTakesTheHostsFromTheSync()
+        {
+            New(3, ("SpawnChance", 1f), ("DebugMarkers", true));
+            Photon.Pun.PhotonNetwork.HostOpenRoom(3, isMaster: false);
+            Level();
+            Assert.Empty(Director.Entities);
+            Director.OnNet(171, new object[] { "Another level", new[] { 0f, 0f, 0f }, false }, 2);
+            Assert.Empty(Director.Entities);
+            Director.OnNet(171, new object[] { RunManager.instance.levelCurrent.name, new[] { 2f, 0f, 2f, -6f, 0f, 6f }, false }, 2);
+            Assert.Equal(new[] { new Vector3(2f, 0f, 2f), new Vector3(-6f, 0f, 6f) }, Director.Entities);
+            Assert.True(NeradaDirector.Infested);
+            Assert.Equal(2, Named("NeradaMarker").Count);
+        }
+
+        [Fact]
         public void DarknessHoldsNearTheHiddenAndComesBackWhenDisabled()
         {
             New(1, ("SpawnChance", 1f));
