@@ -20,13 +20,10 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) => obj is ConfigDefinition d && d.Section == Section && d.Key == Key;
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class ConfigEntryBase
     {
-        public ConfigDefinition Definition { get; protected set; }
-        public string Description { get; protected set; }
         public abstract object BoxedValue { get; set; }
 
         public void SetSerializedValue(string value)
@@ -41,11 +38,9 @@ namespace BepInEx.Configuration
         public T Value { get; set; }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        internal ConfigEntry(ConfigDefinition def, T value, string description)
+        internal ConfigEntry(T value)
         {
-            Definition = def;
             Value = value;
-            Description = description;
         }
     }
 
@@ -79,7 +74,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var def = new ConfigDefinition(section, key);
-            var entry = new ConfigEntry<T>(def, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             if (fromFile.TryGetValue(def, out string value)) entry.SetSerializedValue(value);
             entries[def] = entry;
             return entry;

@@ -90,16 +90,10 @@ public class PhysGrabObject : MonoBehaviour
     public Rigidbody rb;
     public bool dead, grabbed;
     public List<PhysGrabber> playerGrabbing = new List<PhysGrabber>();
-    float zeroGravityTimer;
 
-    // Gravity is off while the timer runs.
-    public void OverrideZeroGravity(float time) => zeroGravityTimer = time;
-
-    void FixedUpdate()
+    // The stand-in has no gravity to turn off.
+    public void OverrideZeroGravity(float time)
     {
-        if (zeroGravityTimer <= 0f) return;
-        zeroGravityTimer -= Time.deltaTime;
-        rb.useGravity = zeroGravityTimer <= 0f;
     }
 }
 

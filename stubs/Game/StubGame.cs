@@ -170,7 +170,7 @@ public static class StubGame
 
         GameObject truck = Shape<MeshRenderer>(level, "Truck", TruckPosition, new Vector3(3f, 3f, 5f), Mat("Truck", Color.white)).gameObject;
         GameObject screen = Child(truck, "Truck Screen", new Vector3(0f, 1.5f, 2f));
-        screen.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+        screen.AddComponent<Canvas>();
         TruckScreenText truckText = screen.AddComponent<TruckScreenText>();
         truckText.textMesh = Child(screen, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>();
         truckText.textMesh.text = "Welcome, team. Next stop: " + name + ".";
@@ -178,7 +178,7 @@ public static class StubGame
         truckText.newLineSound = new Sound { Sounds = new[] { AudioClip.Create("Truck Screen New Line", 4410, 1, 44100, false) } };
 
         GameObject hud = new GameObject("HUD Canvas");
-        hud.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+        hud.AddComponent<Canvas>();
         GameObject health = Child(hud, "Health", Vector3.zero), energy = Child(hud, "Energy", Vector3.zero);
         health.AddComponent<TextMeshProUGUI>().text = "100";
         health.AddComponent<HealthUI>();

@@ -17,15 +17,14 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
+        public static readonly SendOptions SendUnreliable = new SendOptions();
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { All, MasterClient }
 
     public class RaiseEventOptions
     {

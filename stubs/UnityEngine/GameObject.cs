@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.GameObject: a named node with components, an active flag, a layer and
-// a tag; activation drives the MonoBehaviour lifecycle (Awake, OnEnable, OnDisable).
+// Stand-in for UnityEngine.GameObject: a named node with components, an active flag and a layer;
+// activation drives the MonoBehaviour lifecycle (Awake, OnEnable, OnDisable).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,10 +18,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public bool activeSelf { get; internal set; } = true;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
-        public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, new Type[0]) { }
 
@@ -46,7 +42,7 @@ namespace UnityEngine
             {
                 GameObject root = transform.root.gameObject;
                 if (destroyed || root.asset) return default;
-                return root.dontDestroy ? new Scene(2, "DontDestroyOnLoad") : new Scene(1, "Level");
+                return root.dontDestroy ? new Scene(2) : new Scene(1);
             }
         }
 
@@ -117,14 +113,10 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
         public T GetComponentInParent<T>(bool includeInactive)
         {

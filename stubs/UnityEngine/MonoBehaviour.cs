@@ -111,11 +111,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
 
@@ -123,7 +119,7 @@ namespace UnityEngine
     }
 
     // A running coroutine: a stack of enumerators, the innermost on top.
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal static readonly List<Coroutine> all = new List<Coroutine>();
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();

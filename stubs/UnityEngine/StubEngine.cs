@@ -43,8 +43,6 @@ namespace UnityEngine
             go.Refresh();
             return go;
         }
-
-        public static void RegisterResource(string path, Object asset) => Resources.registered[path] = asset;
     }
 
     public static class Resources
@@ -67,13 +65,11 @@ namespace UnityEngine.SceneManagement
     {
         readonly int handle;
 
-        internal Scene(int handle, string name)
+        internal Scene(int handle)
         {
             this.handle = handle;
-            this.name = name;
         }
 
-        public string name { get; }
         public bool IsValid() => handle != 0;
     }
 }

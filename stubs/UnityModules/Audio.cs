@@ -41,11 +41,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Plays for the clip's length over pitch in Time.time, or until stopped; loop keeps it going.</summary>
+    /// <summary>Plays for the clip's length over pitch in Time.time; loop keeps it going.</summary>
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float pitch = 1f, volume = 1f, spatialBlend;
+        public float pitch = 1f, spatialBlend;
         public bool loop;
         public AudioMixerGroup outputAudioMixerGroup;
         [NonSerialized] bool playing;
@@ -60,8 +60,6 @@ namespace UnityEngine
             startedAt = Time.time;
             Console.WriteLine(FormattableString.Invariant($"[Sound] {clip.name} ({clip.length:0.##} s, pitch {pitch:0.##}) from {gameObject.name}"));
         }
-
-        public void Stop() => playing = false;
     }
 
     public class AudioLowPassFilter : Behaviour { }
@@ -140,8 +138,6 @@ namespace UnityEngine
             Recording r = Find(deviceName);
             return r == null ? 0 : (int)(r.filled % r.clip.samples);
         }
-
-        public static bool IsRecording(string deviceName) => Find(deviceName)?.on == true;
 
         public static void End(string deviceName)
         {

@@ -2,13 +2,11 @@
 // straight lines along it.
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public struct NavMeshQueryFilter
@@ -26,7 +24,6 @@ namespace UnityEngine.AI
         Vector3[] points = new Vector3[0];
         public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
         public Vector3[] corners => (Vector3[])points.Clone();
-        public void ClearCorners() => points = new Vector3[0];
         internal void Set(Vector3[] p, NavMeshPathStatus s) { points = p; status = s; }
     }
 
@@ -43,7 +40,7 @@ namespace UnityEngine.AI
         {
             hit = default;
             if (Mathf.Abs(sourcePosition.y) > maxDistance) return false;
-            hit = new NavMeshHit { position = Floor(sourcePosition), distance = Mathf.Abs(sourcePosition.y), hit = true };
+            hit = new NavMeshHit { position = Floor(sourcePosition) };
             return true;
         }
 

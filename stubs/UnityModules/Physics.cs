@@ -1,17 +1,14 @@
 // Stand-in for UnityEngine's physics: colliders and rigidbodies hold their state and forces change
 // velocity; there is no geometry, so every ray and line cast hits nothing.
-using System;
-
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum ForceMode { VelocityChange = 2 }
+    public enum RigidbodyInterpolation { Interpolate }
+    public enum CollisionDetectionMode { ContinuousSpeculative }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public class Collider : Component
     {
-        public bool enabled = true, isTrigger;
     }
 
     public class CapsuleCollider : Collider
@@ -28,8 +25,6 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center;
-        public float radius = 0.5f;
     }
 
     public class Joint : Component
@@ -38,40 +33,29 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        const float FixedDeltaTime = 0.02f; // Unity's default fixed step
         public float mass = 1f, linearDamping, angularDamping = 0.05f;
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public Vector3 linearVelocity, angularVelocity;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 position => transform.position;
 
-        // Kinematic bodies ignore forces, as in Unity; torque uses the mass in place of an inertia tensor.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        // Kinematic bodies ignore forces, as in Unity; a velocity change adds as it is.
+        public void AddForce(Vector3 force, ForceMode mode)
         {
-            if (!isKinematic) linearVelocity += Change(force, mode);
+            if (!isKinematic) linearVelocity += force;
         }
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        public void AddTorque(Vector3 torque, ForceMode mode)
         {
-            if (!isKinematic) angularVelocity += Change(torque, mode);
+            if (!isKinematic) angularVelocity += torque;
         }
-
-        Vector3 Change(Vector3 f, ForceMode mode) => mode switch
-        {
-            ForceMode.Force => f / mass * FixedDeltaTime,
-            ForceMode.Acceleration => f * FixedDeltaTime,
-            ForceMode.Impulse => f / mass,
-            _ => f,
-        };
     }
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
-        public float distance;
+        public Vector3 point;
         public Collider collider;
     }
 

@@ -5,11 +5,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum PrimitiveType { Sphere }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp }
+    public enum LightType { Spot, Directional, Point }
+    public enum LightShadows { None }
 
     /// <summary>Materials, shadow mode, a per-renderer property block and world bounds.</summary>
     public class Renderer : Component
@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public Material sharedMaterial
         {
-            get => mats.Length > 0 ? mats[0] : null;
             set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; ownMats = false; }
         }
 
@@ -45,14 +44,9 @@ namespace UnityEngine
                 }
                 return (Material[])mats.Clone();
             }
-            set => sharedMaterials = value;
         }
 
-        public Material material
-        {
-            get => mats.Length > 0 ? materials[0] : null;
-            set => sharedMaterial = value;
-        }
+        public Material material => mats.Length > 0 ? materials[0] : null;
 
         public bool HasPropertyBlock() => block != null;
 
@@ -120,18 +114,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] bool ownMesh;
-
-        public Mesh mesh
-        {
-            get
-            {
-                if (!ownMesh && sharedMesh) sharedMesh = new Mesh { name = sharedMesh.name + " Instance", bounds = sharedMesh.bounds };
-                ownMesh = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownMesh = true; }
-        }
     }
 
     /// <summary>A mesh is only its local bounds here.</summary>
@@ -142,7 +124,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width, height;
         public TextureWrapMode wrapMode;
     }
 
@@ -154,8 +135,6 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
             pixels = new Color32[width * height];
         }
 
@@ -191,22 +170,13 @@ namespace UnityEngine
     {
         static Material defaultMaterial;
 
-        // A unit mesh, a renderer with the shared default material and a matching collider, as in Unity.
+        // A unit sphere's mesh, a renderer with the shared default material and a sphere collider, as in Unity.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
-            Vector3 size = type switch
-            {
-                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
-                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
-                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
-                _ => Vector3.one,
-            };
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, Vector3.one) };
             go.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
-            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
-            else if (type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder) go.AddComponent<CapsuleCollider>();
-            else go.AddComponent<BoxCollider>().size = size;
+            go.AddComponent<SphereCollider>();
             return go;
         }
     }

@@ -5,15 +5,15 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShaderPropertyType { Color, Float, Texture }
+    public enum TextureDimension { None = 0, Tex2D = 2 }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
 }
 
 namespace UnityEngine
 {
     [System.Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1 }
 
     /// <summary>A named shader with a list of typed properties (textures are 2D).</summary>
     public class Shader : Object
@@ -64,16 +64,10 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => colors[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => colors[id] = value;
-        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
-        public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => textures[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : default;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => floats.TryGetValue(id, out float f) ? f : 0f;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => textures.TryGetValue(id, out Texture t) ? t : null;
 
         internal bool Has(int id) => colors.ContainsKey(id) || floats.ContainsKey(id) || textures.ContainsKey(id);
 
@@ -88,7 +82,6 @@ namespace UnityEngine
     /// <summary>Per-renderer overrides; a renderer keeps its own copy.</summary>
     public class MaterialPropertyBlock : PropertyValues
     {
-        public bool isEmpty => colors.Count + floats.Count + textures.Count == 0;
         public void Clear() => CopyFrom(new PropertyValues());
     }
 
@@ -98,7 +91,7 @@ namespace UnityEngine
         readonly PropertyValues values = new PropertyValues();
         HashSet<string> keywords = new HashSet<string>();
         public Shader shader;
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags;
 
         public Material(Shader shader)
         {
@@ -115,21 +108,13 @@ namespace UnityEngine
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Color color { set => SetColor("_Color", value); }
 
         public void SetColor(string name, Color value) => values.SetColor(name, value);
         public void SetColor(int id, Color value) => values.SetColor(id, value);
-        public Color GetColor(string name) => values.GetColor(name);
         public Color GetColor(int id) => values.GetColor(id);
-        public void SetFloat(string name, float value) => values.SetFloat(name, value);
         public void SetFloat(int id, float value) => values.SetFloat(id, value);
-        public float GetFloat(string name) => values.GetFloat(name);
-        public float GetFloat(int id) => values.GetFloat(id);
-        public void SetTexture(string name, Texture value) => values.SetTexture(name, value);
         public void SetTexture(int id, Texture value) => values.SetTexture(id, value);
-        public Texture GetTexture(string name) => values.GetTexture(name);
-        public Texture GetTexture(int id) => values.GetTexture(id);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int id) => (shader && shader.Declares(id)) || values.Has(id);
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);

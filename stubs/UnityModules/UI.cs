@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
@@ -55,9 +55,9 @@ namespace TMPro
     using UnityEngine;
 
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, UpperCase = 16 }
-    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, Right = 516 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
+    public enum FontStyles { }
+    public enum TextAlignmentOptions { Center = 514 }
+    public enum TextWrappingModes { NoWrap = 0 }
 
     /// <summary>A font: its atlas material.</summary>
     public class TMP_FontAsset : Object
@@ -77,8 +77,8 @@ namespace TMPro
         public TMP_FontAsset font;
         public FontStyles fontStyle;
         public float fontSize = 36f, characterSpacing;
-        public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
+        public TextAlignmentOptions alignment;
+        public TextWrappingModes textWrappingMode;
         Material shared;
         [System.NonSerialized] bool ownMaterial;
 
@@ -107,7 +107,6 @@ namespace TMPro
                 }
                 return shared;
             }
-            set => fontSharedMaterial = value;
         }
     }
 }
