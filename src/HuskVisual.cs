@@ -231,7 +231,10 @@ namespace VashtaNerada
             // Destroy takes effect at frame end, so the old and new copies coexist briefly under
             // the holder; only the new one is stored.
             if (templates.TryGetValue(key, out GameObject old) && old)
+            {
+                DestroyMaterials(old, 0f);
                 UnityEngine.Object.Destroy(old);
+            }
             GameObject go = UnityEngine.Object.Instantiate(a.gameObject, templateHolder.transform);
             go.name = "NeradaStanding_" + key;
             go.transform.localPosition = Vector3.zero;
@@ -255,7 +258,11 @@ namespace VashtaNerada
         public static void ClearTemplates()
         {
             foreach (GameObject go in templates.Values)
-                if ((bool)go) UnityEngine.Object.Destroy(go);
+                if ((bool)go)
+                {
+                    DestroyMaterials(go, 0f);
+                    UnityEngine.Object.Destroy(go);
+                }
             templates.Clear();
         }
 
@@ -393,7 +400,21 @@ namespace VashtaNerada
         public void DestroyHusk()
         {
             if (holder) UnityEngine.Object.Destroy(holder);
-            if (this && gameObject) UnityEngine.Object.Destroy(gameObject);
+            if (this && gameObject)
+            {
+                // a husk that never woke gets no OnDestroy, so its materials go here
+                if (!Activated) DestroyMaterials(gameObject, 0f);
+                UnityEngine.Object.Destroy(gameObject);
+            }
+        }
+
+        /// <summary>
+        /// The husk's own materials go with it, however it is destroyed; a collapsed husk's go later,
+        /// with its last piece.
+        /// </summary>
+        void OnDestroy()
+        {
+            if (!Collapsed) DestroyMaterials(gameObject, 0f);
         }
 
         /// <summary>
@@ -472,6 +493,17 @@ namespace VashtaNerada
                 // assigned back.
                 r.sharedMaterials = mats;
             }
+        }
+
+        /// <summary>
+        /// Destroys the materials of every renderer under go, which OwnMaterials made its own, so
+        /// they go with the copy that holds them.
+        /// </summary>
+        static void DestroyMaterials(GameObject go, float delay)
+        {
+            foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
+                foreach (Material m in r.sharedMaterials)
+                    if (m) UnityEngine.Object.Destroy(m, delay);
         }
 
         /// <summary>
@@ -652,6 +684,8 @@ namespace VashtaNerada
                 {
                     if (!s.sharedMesh) continue;
                     Mesh baked = new Mesh();
+                    // the baked mesh is this piece's alone and goes with it, which is gone by 17 s
+                    UnityEngine.Object.Destroy(baked, 17f);
                     // The bake captures the current animated pose with the renderer's scale
                     // applied, so the piece gets no scale of its own; a failed bake skips that
                     // renderer.
@@ -700,6 +734,8 @@ namespace VashtaNerada
             }
             foreach (GameObject piece in pieces)
                 UnityEngine.Object.Destroy(piece, UnityEngine.Random.Range(14f, 17f));
+            // the pieces draw with the body's materials, so those go with the last piece
+            DestroyMaterials(gameObject, 17f);
             Plugin.Log.LogInfo($"Husk {Id} fell apart into {pieces.Count} pieces.");
             // The body goes a quarter second later; its converted renderers are already off, so
             // only what did not become a piece stays visible until then.

@@ -417,7 +417,6 @@ namespace VashtaNerada
             sim.NextChore = Random.Range(8f, 16f);
             if (Random.value < 0.4f) return;
 
-            choreScanTimer -= dt;
             if (choreScanTimer <= 0f || choreValuables.Count + choreCarts.Count == 0)
             {
                 choreScanTimer = 5f;
@@ -614,6 +613,8 @@ namespace VashtaNerada
         {
             if (huskSims.Count == 0) return;
             float dt = Time.deltaTime;
+            // counts down every frame, not only on a chore roll, so the chore list is rescanned every 5 s
+            choreScanTimer -= dt;
             bool extracted = RoundDirector.instance && RoundDirector.instance.allExtractionPointsCompleted;
             List<PlayerAvatar> targets = AlivePlayers().Where(p => !Possessed.Contains(Key(p))).ToList();
             var removed = new List<int>();
