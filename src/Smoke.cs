@@ -22,22 +22,22 @@ internal static class Smoke
     {
         try
         {
-            ParticleSystem como = source && source.playerDeathEffects ? source.playerDeathEffects.smokeParticles : null;
+            ParticleSystem smoke = source && source.playerDeathEffects ? source.playerDeathEffects.smokeParticles : null;
             // Fallback for a null avatar or one without death effects; inactive objects are
             // searched too.
-            if (!como) como = Object.FindAnyObjectByType<PlayerDeathEffects>(FindObjectsInactive.Include)?.smokeParticles;
-            if (!como) return;
+            if (!smoke) smoke = Object.FindAnyObjectByType<PlayerDeathEffects>(FindObjectsInactive.Include)?.smokeParticles;
+            if (!smoke) return;
 
             GameObject holder = new("NeradaSmokeHolder");
             holder.SetActive(false);   // so Awake cannot Play() it into thin air
 
             // Instantiated under an inactive parent, the clone stays inactive, so none of its
             // scripts run before they are destroyed.
-            GameObject clone = Object.Instantiate(como.gameObject, holder.transform);
+            GameObject clone = Object.Instantiate(smoke.gameObject, holder.transform);
 
             // The clone is a bare particle system: strip every script it carried, then detach it.
-            foreach (MonoBehaviour stage in clone.GetComponentsInChildren<MonoBehaviour>(true))
-                Object.DestroyImmediate(stage);
+            foreach (MonoBehaviour script in clone.GetComponentsInChildren<MonoBehaviour>(true))
+                Object.DestroyImmediate(script);
             clone.transform.SetParent(null, false);
 
             // Lifted 0.4 units above the given point.
