@@ -258,7 +258,7 @@ namespace VashtaNerada
         public static void ClearTemplates()
         {
             foreach (GameObject go in templates.Values)
-                if ((bool)go)
+                if (go)
                 {
                     DestroyMaterials(go, 0f);
                     UnityEngine.Object.Destroy(go);
@@ -369,7 +369,7 @@ namespace VashtaNerada
                 AudioSource s = t.GetComponent<AudioSource>();
                 if (s)
                 {
-                    if ((bool)v.mixerTTSSound) s.outputAudioMixerGroup = v.mixerTTSSound;
+                    if (v.mixerTTSSound) s.outputAudioMixerGroup = v.mixerTTSSound;
                     s.spatialBlend = 1f;
                     s.pitch = 0.82f;
                 }
@@ -884,8 +884,7 @@ namespace VashtaNerada
                 // The arm goes from base toward map, then from that result toward grab, each eased
                 // with SmoothStep; the result overwrites what the clip wrote to this bone.
                 Vector3 toMap = Vector3.LerpUnclamped(basePose, mapPose, Mathf.SmoothStep(0f, 1f, mapBlend));
-                Vector3 p = Vector3.LerpUnclamped(toMap, grabPose, Mathf.SmoothStep(0f, 1f, grabBlend));
-                rightArm.localEulerAngles = p;
+                rightArm.localEulerAngles = Vector3.LerpUnclamped(toMap, grabPose, Mathf.SmoothStep(0f, 1f, grabBlend));
             }
             if (mapVisual)
             {

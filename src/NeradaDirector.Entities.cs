@@ -152,10 +152,7 @@ namespace VashtaNerada
             var agent = Object.FindFirstObjectByType<NavMeshAgent>(FindObjectsInactive.Include);
             if (agent) agentType = agent.agentTypeID;
             else if (NavMesh.GetSettingsCount() > 0)
-            {
-                var s = NavMesh.GetSettingsByIndex(0);
-                agentType = s.agentTypeID;
-            }
+                agentType = NavMesh.GetSettingsByIndex(0).agentTypeID;
             filter = new NavMeshQueryFilter { agentTypeID = agentType, areaMask = NavMesh.AllAreas };
         }
 

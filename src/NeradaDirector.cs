@@ -299,8 +299,7 @@ namespace VashtaNerada
             TruckMessageShown = true;
             try
             {
-                var mesh = screen.textMesh;
-                mesh.text = mesh.text + screen.nicknameTaxman + SemiFunc.EmojiText("Count the shadows if you want to live");
+                screen.textMesh.text += screen.nicknameTaxman + SemiFunc.EmojiText("Count the shadows if you want to live");
                 screen.newLineSound?.Play(screen.textMesh.transform.position, 1f, 1f, 1f, 1f);
             }
             catch (System.Exception e) { Plugin.Log.LogWarning("Truck screen message failed: " + e.Message); }
