@@ -721,9 +721,9 @@ namespace VashtaNerada
                 if (moved.sqrMagnitude > 1e-06f)
                 {
                     sim.Yaw = Mathf.Atan2(moved.x, moved.z) * Mathf.Rad2Deg;
-                    sim.Mode = running ? 2 : 1;
+                    sim.Mode = running ? HuskVisual.ModeRun : HuskVisual.ModeWalk;
                 }
-                else sim.Mode = 0;
+                else sim.Mode = HuskVisual.ModeIdle;
             }
 
             foreach (int id in removed) { huskSims.Remove(id); Net.All(MsgHuskRemove, id, true); }
